@@ -41,6 +41,9 @@ namespace MakerFriends
         {
             Text = "Maker Friends";
             ShowInTaskbar = false;
+            FormBorderStyle = FormBorderStyle.None;
+            StartPosition = FormStartPosition.Manual;
+            Bounds = new Rectangle(-32000, -32000, 1, 1);
             using (var g = Graphics.FromHwnd(IntPtr.Zero)) DpiScale = g.DpiX / 96.0;
             string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "packs");
             var paths = Directory.Exists(dir)
@@ -72,8 +75,9 @@ namespace MakerFriends
             timer.Start();
         }
 
-        // The form is only the owner of the message loop, the timer and the tray icon.
-        protected override void SetVisibleCore(bool value) { base.SetVisibleCore(false); }
+        // The form is only the owner of the message loop, the timer and the tray icon: it shows once,
+        // a pixel off the screen, and hides, since a form that never shows gets no timer ticks.
+        protected override void OnShown(EventArgs e) { base.OnShown(e); Hide(); }
 
         // The pets kept in the settings when any of them can still be found, else each pack's
         // SpawnCount, drawn by character weight.
