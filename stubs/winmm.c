@@ -83,7 +83,7 @@ static int16_t *load_wav(const char *path, uint32_t rate, size_t *len)
     unsigned char id[4]; uint32_t size; uint16_t channels = 0, bits = 0; uint32_t src_rate = 0;
     int16_t *pcm = NULL, *mono = NULL; size_t frames = 0;
     if (!f) return NULL;
-    if (fread(id, 1, 4, f) != 4 || memcmp(id, "RIFF", 4) || fseek(f, 8, SEEK_SET)) { fclose(f); return NULL; }
+    if (fread(id, 1, 4, f) != 4 || memcmp(id, "RIFF", 4) || fseek(f, 12, SEEK_SET)) { fclose(f); return NULL; }
     while (fread(id, 1, 4, f) == 4 && fread(&size, 4, 1, f) == 1) {
         long next = ftell(f) + size + (size & 1);
         if (!memcmp(id, "fmt ", 4) && size >= 16) {
