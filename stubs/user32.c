@@ -3,8 +3,11 @@
  * A window handle is an X window id. The desktop scan is answered from the X display:
  * EnumWindows walks the root's children from the top down, and visibility, geometry, title
  * length, class name, owner pid (X-Resource), pointer and input focus come from Xlib.
- * UpdateLayeredWindow moves and sizes the pet's top-level X window, draws the selected bitmap
- * (see gdi32.c) into it and cuts its shape to the pixels that aren't transparent. Everything else succeeds and says "no".
+ * UpdateLayeredWindow sizes the pet's top-level X window to the whole screen once, draws the
+ * selected bitmap (see gdi32.c) into it at the asked position and cuts its shape to the pixels
+ * that aren't transparent. The window itself never moves again: Mono takes a move that it did
+ * not make for the user dragging the window, and that closes any open menu. Everything else
+ * succeeds and says "no".
  */
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
@@ -200,7 +203,10 @@ BOOL UpdateLayeredWindow(void *hwnd, void *dst, POINT *pos, SIZE *size, void *sr
     XSetErrorHandler(ignore_errors);
     if (display()) {
         Window win = (Window)hwnd, top = top_of(win);
-        XMoveResizeWindow(dpy, top, pos->x, pos->y, w, h);
+        XWindowAttributes a;
+        int sw = DisplayWidth(dpy, DefaultScreen(dpy)), sh = DisplayHeight(dpy, DefaultScreen(dpy));
+        if (XGetWindowAttributes(dpy, top, &a) && (a.x || a.y || a.width != sw || a.height != sh))
+            XMoveResizeWindow(dpy, top, 0, 0, sw, sh);
         if (have) {
             /* premultiplied pixels over black; the shape keeps pixels with any alpha */
             int stride = (w + 7) / 8;
@@ -208,14 +214,14 @@ BOOL UpdateLayeredWindow(void *hwnd, void *dst, POINT *pos, SIZE *size, void *sr
             for (int i = 0; i < w * h; i++)
                 if (px[i] >> 24) mask[(i / w) * stride + (i % w) / 8] |= 1 << (i % w % 8);
             Pixmap shape = XCreateBitmapFromData(dpy, top, mask, w, h);
-            XShapeCombineMask(dpy, top, ShapeBounding, 0, 0, shape, ShapeSet);
+            XShapeCombineMask(dpy, top, ShapeBounding, pos->x, pos->y, shape, ShapeSet);
             XFreePixmap(dpy, shape);
             free(mask);
             Visual *vis = DefaultVisual(dpy, DefaultScreen(dpy));
             XImage *img = XCreateImage(dpy, vis, 24, ZPixmap, 0, (char *)px, w, h, 32, w * 4);
             if (img && DefaultDepth(dpy, DefaultScreen(dpy)) == 24) {
                 GC gc = XCreateGC(dpy, win, 0, NULL);
-                XPutImage(dpy, win, gc, img, 0, 0, 0, 0, w, h);
+                XPutImage(dpy, win, gc, img, 0, 0, pos->x, pos->y, w, h);
                 XFreeGC(dpy, gc);
             }
             if (img) { img->data = NULL; XDestroyImage(img); }
