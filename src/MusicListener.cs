@@ -194,9 +194,12 @@ namespace MakerFriends
 		void Estimate(double t)
 		{
 			int n = (int)Math.Min(blocks, History);
-			double[] o = new double[n];
+			double[] raw = new double[n], o = new double[n];
 			double mean = 0;
-			for (int i = 0; i < n; i++) { o[i] = onsets[(blocks - n + i) % History]; mean += o[i] / n; }
+			for (int i = 0; i < n; i++) raw[i] = onsets[(blocks - n + i) % History];
+			// Each onset is spread over its neighbours, so that a beat that falls between blocks
+			// still scores at the lags on either side of it.
+			for (int i = 0; i < n; i++) { o[i] = raw[i] + 0.5 * ((i > 0 ? raw[i - 1] : 0) + (i < n - 1 ? raw[i + 1] : 0)); mean += o[i] / n; }
 			double ac0 = 0;
 			for (int i = 0; i < n; i++) { o[i] -= mean; ac0 += o[i] * o[i]; }
 			if (ac0 < 1e-9 || quietSince >= 0) return;
@@ -211,6 +214,10 @@ namespace MakerFriends
 			int best = MinLag;
 			for (int lag = MinLag; lag <= MaxLag; lag++) if (r[lag] > r[best]) best = lag;
 			if (r[best] < MinConfidence) return;
+			// Two beats score about as well as one; the shorter lag is the beat when it nearly does.
+			int h = Math.Max(MinLag, (best + 1) / 2 - 1);
+			for (int lag = h + 1; lag <= (best + 1) / 2 + 1; lag++) if (r[lag] > r[h]) h = lag;
+			if (h < best && r[h] >= 0.8 * r[best]) best = h;
 			// A parabola through the peak and its neighbours places the period between blocks.
 			double den = r[best - 1] - 2 * r[best] + r[best + 1];
 			double lagF = best + (den < 0 ? Math.Max(-0.5, Math.Min(0.5, 0.5 * (r[best - 1] - r[best + 1]) / den)) : 0);
