@@ -214,8 +214,8 @@ namespace MakerFriends.Tests
                 int x = (int)r.Get(w => pet.X), y = (int)r.Get(w => pet.Y) - 25;
                 Running.Xdo($"mousemove {x} {y} click 3");
                 Thread.Sleep(1000);
-                // The second entry of the menu, which opens at the cursor, is Sound.
-                Running.Xdo($"mousemove {x + 40} {y + 34} click 1");
+                // By the screen floor the menu opens upwards, its bottom at the cursor; Sound is its second entry.
+                Running.Xdo($"mousemove {x + 60} {y - 160} click 1");
                 Assert.True(r.Until(2, w => !w.Settings.Sound), "Sound was not switched off");
             }
             Assert.Contains("\"sound\":false", File.ReadAllText(Running.SettingsFile).Replace(" ", ""));
