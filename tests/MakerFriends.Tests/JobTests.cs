@@ -16,7 +16,7 @@ namespace MakerFriends.Tests
 {
     public class JobTests
     {
-        static string BasicPack => Path.Combine(Running.Base, "packs", "basic");
+        internal static string BasicPack => Path.Combine(Running.Base, "packs", "basic");
 
         // One Bo, restored from the settings, with the given sound setting.
         static Running OnePet(bool sound = false, double volume = 0.8)
@@ -25,7 +25,7 @@ namespace MakerFriends.Tests
             return new Running(true);
         }
 
-        static Pet Standing(Running r)
+        internal static Pet Standing(Running r)
         {
             Assert.True(r.Until(25, w => w.Pets.Count == 1 && w.Pets[0].Standing), "the pet never stood");
             return r.Get(w => w.Pets[0]);
