@@ -51,6 +51,27 @@ namespace MakerFriends.Tests
         }
 
         [Fact]
+        public void The_tray_icon_opens_the_menu()
+        {
+            // A tray for the icon at the screen's top right corner, 24 px high.
+            var tray = Process.Start(new ProcessStartInfo("trayer", "--edge top --align right --widthtype pixel --width 100 --heighttype pixel --height 24") { UseShellExecute = false });
+            try
+            {
+                Thread.Sleep(1000);
+                using (var r = OnePet(sound: true))
+                {
+                    Thread.Sleep(2000);
+                    Running.Xdo("mousemove 1267 12 click 1");
+                    Thread.Sleep(1000);
+                    // The menu opens below the icon; Sound is its second entry.
+                    Running.Xdo("mousemove 1167 46 click 1");
+                    Assert.True(r.Until(2, w => !w.Settings.Sound), "Sound was not switched off from the tray");
+                }
+            }
+            finally { tray.Kill(); }
+        }
+
+        [Fact]
         public void Packs_load_from_the_folder_and_the_paths_and_broken_ones_say_why()
         {
             string tmp = Running.Temp();
