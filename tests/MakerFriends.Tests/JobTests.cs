@@ -277,6 +277,13 @@ namespace MakerFriends.Tests
                 r.Do(w => w.Settings.Scale = 2);
                 Thread.Sleep(500);
                 Assert.InRange(BoPixels() / (double)small, 3.2, 4.8);
+                // Away from the pet its window lets the click through to the window below.
+                var box = Process.Start(new ProcessStartInfo("xmessage", "-geometry 300x120+400+300 below") { UseShellExecute = false });
+                Thread.Sleep(1500);
+                Running.Xdo("mousemove 423 407 click 1");
+                bool reached = box.WaitForExit(3000);
+                if (!reached) box.Kill();
+                Assert.True(reached, "the click did not reach the window below the pets");
             }
         }
     }
