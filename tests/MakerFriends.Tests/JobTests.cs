@@ -106,15 +106,12 @@ namespace MakerFriends.Tests
         {
             using (var r = OnePet())
             {
-                var pet = Standing(r);
-                r.Do(w => pet.PlaceAt(400, w.Desktop.Platforms.First(p => p.IsFloor).Y));
-                Standing(r);
-                Thread.Sleep(300);
-                int x = (int)r.Get(w => pet.X), y = (int)r.Get(w => pet.Y) - 25;
+                var pet = r.StandAt(400);
+                var (x, y) = r.Over(pet);
                 Running.Xdo($"mousemove {x} {y} click 1");
                 Assert.True(r.Until(1, w => Running.Field(pet, "keys") != null), "the poke did not play");
                 Thread.Sleep(800);
-                x = (int)r.Get(w => pet.X); y = (int)r.Get(w => pet.Y) - 25;
+                (x, y) = r.Over(pet);
                 Running.Xdo($"mousemove {x} {y} mousedown 1");
                 for (int i = 1; i <= 10; i++) { Running.Xdo($"mousemove {x} {y - 20 * i}"); Thread.Sleep(30); }
                 Assert.Equal("Held", r.Get(w => Running.Field(pet, "mode").ToString()));
@@ -228,11 +225,8 @@ namespace MakerFriends.Tests
         {
             using (var r = OnePet(sound: true))
             {
-                var pet = Standing(r);
-                r.Do(w => pet.PlaceAt(400, w.Desktop.Platforms.First(p => p.IsFloor).Y));
-                Standing(r);
-                Thread.Sleep(300);
-                int x = (int)r.Get(w => pet.X), y = (int)r.Get(w => pet.Y) - 25;
+                var pet = r.StandAt(400);
+                var (x, y) = r.Over(pet);
                 Running.Xdo($"mousemove {x} {y} click 3");
                 Thread.Sleep(1000);
                 // By the screen floor the menu opens upwards, its bottom at the cursor; Sound is its second entry.

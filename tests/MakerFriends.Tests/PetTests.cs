@@ -24,19 +24,11 @@ namespace MakerFriends.Tests
             return dir;
         }
 
-        // The test pack's pets kept in the settings, so only they come back; Bo stands at x when given.
+        // The test pack's pets kept in the settings, so only they come back.
         static Running Live(string json, bool sound, params string[] pets)
         {
             new Settings { Sound = sound, Chatty = "normal", Listen = false, Pets = pets.Select(c => ("test", c)).ToList() }.Save();
             return new Running(true, TestPack(json));
-        }
-
-        static Pet StandAt(Running r, double x, int i = 0)
-        {
-            Assert.True(r.Until(25, w => w.Pets.All(p => p.Standing)), "the pets never stood");
-            var pet = r.Get(w => w.Pets[i]);
-            r.Do(w => pet.PlaceAt(x, w.Desktop.Platforms.First(p => p.IsFloor).Y));
-            return pet;
         }
 
         const string Chars = "\"characters\": [ { \"id\": \"bo\" }, { \"id\": \"pip\" } ], ";
@@ -49,7 +41,7 @@ namespace MakerFriends.Tests
             {
                 using (var r = Live(Chars + "\"behaviors\": [ { \"kind\": \"jump\" } ]", false, "bo"))
                 {
-                    var pet = StandAt(r, 450);
+                    var pet = r.StandAt(450);
                     Assert.True(r.Until(15, w => pet.Standing && !pet.On.IsFloor && Math.Abs(pet.Y - 560) < 30), "the pet did not jump onto the window");
                 }
             }
@@ -61,12 +53,12 @@ namespace MakerFriends.Tests
         {
             using (var r = Live(Chars + "\"behaviors\": [ { \"kind\": \"sleep\" } ]", false, "bo"))
             {
-                var pet = StandAt(r, 400);
+                var pet = r.StandAt(400);
                 Assert.True(r.Until(10, w => (bool)Running.Field(pet, "sleeping")), "the pet never slept");
             }
             using (var r = Live(Chars + "\"behaviors\": [ { \"kind\": \"trick\", \"pose\": \"bow\" } ]", false, "bo"))
             {
-                var pet = StandAt(r, 400);
+                var pet = r.StandAt(400);
                 Assert.True(r.Until(10, w => (string)Running.Field(pet, "trickPose") == "bow"), "the pet never did its trick");
             }
         }
@@ -76,14 +68,14 @@ namespace MakerFriends.Tests
         {
             using (var r = Live(Chars + "\"behaviors\": [ { \"kind\": \"chase\", \"speed\": 2 } ]", false, "bo"))
             {
-                var pet = StandAt(r, 300);
+                var pet = r.StandAt(300);
                 Running.Xdo("mousemove 1100 700");
                 Assert.True(r.Until(12, w => pet.X > 700), "the pet did not chase the cursor");
             }
             using (var r = Live(Chars + "\"behaviors\": [ { \"kind\": \"visit\", \"speed\": 2 } ]", false, "bo", "pip"))
             {
-                var bo = StandAt(r, 300);
-                var pip = StandAt(r, 800, 1);
+                var bo = r.StandAt(300);
+                var pip = r.StandAt(800, 1);
                 Assert.True(r.Until(15, w => Math.Abs(bo.X - pip.X) < 150), "the pets never met");
             }
         }
@@ -94,7 +86,7 @@ namespace MakerFriends.Tests
             using (var r = Live(Chars + "\"chatter\": { \"every\": [0.5, 1] }, \"sounds\": { \"voice\": { \"pitch\": 400 } }, \"events\": { \"chatter\": [\"voice\"] }, "
                 + "\"behaviors\": [ { \"kind\": \"idle\" } ]", true, "bo"))
             {
-                var pet = StandAt(r, 400);
+                var pet = r.StandAt(400);
                 double before = r.Get(w => (double)Running.Field(pet, "voiceUntil"));
                 Assert.True(r.Until(4, w => (double)Running.Field(pet, "voiceUntil") > before + 0.5), "the pet did not chatter");
             }
@@ -105,7 +97,7 @@ namespace MakerFriends.Tests
         {
             using (var r = Live(Chars + "\"sounds\": { \"beep\": { \"file\": \"beep.wav\" }, \"hello\": [\"beep\"], \"a\": [\"b\"], \"b\": [\"a\"], \"none\": [] }", true, "bo"))
             {
-                var pet = StandAt(r, 400);
+                var pet = r.StandAt(400);
                 Assert.True(r.Get(w => w.Play(pet, "hello")) > 0);
                 Assert.Equal(0, r.Get(w => w.Play(pet, "a")));
                 Assert.Equal(0, r.Get(w => w.Play(pet, "none")));

@@ -52,6 +52,20 @@ namespace MakerFriends.Tests
             return Get(cond);
         }
 
+        /// <summary>Waits for every pet to stand, then stands pet i on the floor at x.</summary>
+        public Pet StandAt(double x, int i = 0)
+        {
+            Assert.True(Until(25, w => w.Pets.All(p => p.Standing)), "the pets never stood");
+            var pet = Get(w => w.Pets[i]);
+            Do(w => pet.PlaceAt(x, w.Desktop.Platforms.First(p => p.IsFloor).Y));
+            Assert.True(Until(5, w => pet.Standing), "the pet did not stand where it was put");
+            Thread.Sleep(300);
+            return pet;
+        }
+
+        /// <summary>A screen point on the pet's body, just above its foot.</summary>
+        public (int x, int y) Over(Pet pet) => Get(w => ((int)pet.X, (int)pet.Y - 25));
+
         public void Dispose()
         {
             try { Do(w => Call(w, "Exit")); } catch (Exception) { }
