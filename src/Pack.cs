@@ -124,10 +124,10 @@ namespace MakerFriends {
                 }
                 p.Characters.Add(c);
             }
-            // A pack may have one sprite and no cast.
+            // A pack may have one sprite and no cast; with more, sprites that are pose frames are no characters.
             if (p.Characters.Count == 0) {
                 foreach (SpriteDef s in p.Sprites.Values.Where(delegate (SpriteDef x) {
-                    return !p.Poses.Values.Any(delegate (PoseDef po) { return po.Frames.Contains(x); });
+                    return p.Sprites.Count == 1 || !p.Poses.Values.Any(delegate (PoseDef po) { return po.Frames.Contains(x); });
                 })) p.Characters.Add(new CharacterDef { Id = s.Name, Name = s.Name, Sprite = s });
             }
 

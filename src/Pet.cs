@@ -384,7 +384,8 @@ namespace MakerFriends
             // Duration is drawn uniformly between DurMin and DurMax.
             behT = 0; behDur = beh == null ? 2.0 : Rand(beh.DurMin, beh.DurMax);
 
-            if (beh == null) return;
+            // With nothing to draw from (only music behaviours and no music) the pet rests its 2 s.
+            if (beh == null) { Rest(behDur); return; }
             // Kinds that cannot start (no platform in reach, no cursor near, no friend on this
             // platform) become a 1 s rest and skip the behaviour's sound cue.
             switch (beh.Kind)

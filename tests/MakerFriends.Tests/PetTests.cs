@@ -61,6 +61,13 @@ namespace MakerFriends.Tests
                 var pet = r.StandAt(400);
                 Assert.True(r.Until(10, w => (string)Running.Field(pet, "trickPose") == "bow"), "the pet never did its trick");
             }
+            // With only a music behaviour and no music, the pet rests.
+            using (var r = Live(Chars + "\"behaviors\": [ { \"kind\": \"dance\", \"when\": \"music\" } ]", false, "bo"))
+            {
+                var pet = r.StandAt(400);
+                Thread.Sleep(1500); // past the landing's rest
+                Assert.Equal("rest", r.Get(w => ((BehaviorDef)Running.Field(pet, "beh"))?.Name));
+            }
         }
 
         [Fact]
