@@ -36,7 +36,7 @@ namespace MakerFriends.Tests
             Assert.Equal(new[] { "bo" }, p.Characters.Select(c => c.Id));
             Assert.Equal(new[] { "walk:5", "idle:3", "jump:2" }, p.Behaviors.Select(b => b.Kind + ":" + b.Weight));
             Assert.Empty(p.Warnings);
-            // Its only sprite, also a frame of a pose, is still the one character.
+            // Its only sprite (this "sprites" replaces the test pack's), also a frame of a pose, is still the one character.
             p = Load("\"sprites\": { \"bo\": { \"w\": 64, \"h\": 64 } }, \"poses\": { \"walk\": \"bo\" }");
             Assert.Equal(new[] { "bo" }, p.Characters.Select(c => c.Id));
         }
