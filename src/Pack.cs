@@ -48,7 +48,7 @@ namespace MakerFriends {
         public double IdleSway, IdleHopMin, IdleHopMax;
 
         public static Pack Load(PackSource src) {
-            J root = J.Parse(Encoding.UTF8.GetString(src.Read("pet.json")).TrimStart('\uFEFF'));
+            Json root = Json.Parse(Encoding.UTF8.GetString(src.Read("pet.json")).TrimStart('\uFEFF'));
 
             if (root["format"].Str() != "desktop-pet") throw new InvalidDataException("pet.json needs \"format\": \"desktop-pet\"");
             if (root["version"].Num(1) > 1) throw new InvalidDataException("This pack needs a newer Maker Friends (format version " + root["version"].Num(0) + ")");
@@ -76,8 +76,8 @@ namespace MakerFriends {
             };
 
             string defaultSheet = root["sheet"].Str();
-            foreach (KeyValuePair<string, J> kv in root["sprites"].Props) {
-                J s = kv.Value;
+            foreach (KeyValuePair<string, Json> kv in root["sprites"].Props) {
+                Json s = kv.Value;
                 try {
                     Bitmap sheet = openSheet(s["file"].Str(defaultSheet));
                     Rectangle r = s.Has("w")
@@ -97,13 +97,13 @@ namespace MakerFriends {
             if (p.Sprites.Count == 0) throw new InvalidDataException("The pack has no sprites");
 
             // poses
-            foreach (KeyValuePair<string, J> kv in root["poses"].Props) {
+            foreach (KeyValuePair<string, Json> kv in root["poses"].Props) {
                 PoseDef po = ParsePose(p, kv.Value);
                 if (po != null) p.Poses[kv.Key] = po;
             }
 
             // characters
-            foreach (J ch in root["characters"].Items) {
+            foreach (Json ch in root["characters"].Items) {
                 string sprite = ch["sprite"].Str(ch["id"].Str());
                 SpriteDef s;
                 if (sprite == null || !p.Sprites.TryGetValue(sprite, out s)) {
@@ -119,7 +119,7 @@ namespace MakerFriends {
                     PitchMul = ch["voice"]["pitch"].Num(1), MouthMul = ch["voice"]["mouth"].Num(1),
                     Tags = ch["tags"].Strings(),
                 };
-                foreach (KeyValuePair<string, J> kv in ch["poses"].Props) {
+                foreach (KeyValuePair<string, Json> kv in ch["poses"].Props) {
                     PoseDef po = ParsePose(p, kv.Value); if (po != null) c.Poses[kv.Key] = po;
                 }
                 p.Characters.Add(c);
@@ -131,11 +131,11 @@ namespace MakerFriends {
                 })) p.Characters.Add(new CharacterDef { Id = s.Name, Name = s.Name, Sprite = s });
             }
 
-            J spawn = root["spawn"];
+            Json spawn = root["spawn"];
             p.SpawnCount = (int)spawn["count"].Num(3);
             p.ArrivePose = spawn["arrive"].Str();
 
-            J ph = root["physics"];
+            Json ph = root["physics"];
             p.Gravity      = ph["gravity"].Num(p.Gravity);
             p.WalkSpeed    = ph["walkSpeed"].Num(p.WalkSpeed);
             { var rs = ph["jumpReach"].Range(p.ReachX, p.ReachY); p.ReachX = rs.Item1; p.ReachY = rs.Item2; }
@@ -144,7 +144,7 @@ namespace MakerFriends {
             p.ParachuteSpeed   = ph["parachuteSpeed"].Num(p.ParachuteSpeed);
             p.HardLanding      = ph["hardLanding"].Num(p.HardLanding);
 
-            J mo = root["motion"];
+            Json mo = root["motion"];
             p.Squash    = mo["squash"].Num(p.Squash);
             p.WalkBounce = mo["walkBounce"].Num(p.WalkBounce);
             p.WalkStepRate = mo["walkStepRate"].Num(p.WalkStepRate);
@@ -155,29 +155,29 @@ namespace MakerFriends {
             p.Turn      = mo["turn"].Str() ?? p.Turn;
             p.Loner     = mo["loner"].Num(p.Loner);
             p.IdleSway  = mo["idleSway"].Num(p.IdleSway);
-            J hop = mo["idleHop"];
+            Json hop = mo["idleHop"];
             if (hop.Count >= 2) { p.IdleHopMin = hop[0].Num(0); p.IdleHopMax = hop[1].Num(0); }
             else if (hop.Num(0) > 0) { p.IdleHopMin = hop.Num(0) * 0.6; p.IdleHopMax = hop.Num(0) * 1.4; }
             { var ch = root["chatter"]["every"].Range(p.ChatterMin, p.ChatterMax); p.ChatterMin = ch.Item1; p.ChatterMax = ch.Item2; }
 
             // sounds
-            foreach (KeyValuePair<string, J> kv in root["sounds"].Props) {
-                J s = kv.Value;
+            foreach (KeyValuePair<string, Json> kv in root["sounds"].Props) {
+                Json s = kv.Value;
                 try {
                     if (s.IsArray || s.IsString) p.Sounds[kv.Key] = new SoundDef { Alias = s.Strings() };
                     else if (s.Has("file"))      p.Sounds[kv.Key] = new SoundDef { Samples = Wav.Decode(src.Read(s["file"].Str())) };
                     else                         p.Sounds[kv.Key] = new SoundDef { Voice = VoiceSynth.Params.From(s) };
                 } catch (Exception e) { p.Warnings.Add("Sound " + kv.Key + ": " + e.Message); }
             }
-            foreach (KeyValuePair<string, J> kv in root["events"].Props) {
-                J e = kv.Value;
+            foreach (KeyValuePair<string, Json> kv in root["events"].Props) {
+                Json e = kv.Value;
                 p.Events[kv.Key] = e.IsObject
                     ? new EventDef { Sounds = e["sounds"].Strings(), Chance = e["chance"].Num(1) }
                     : new EventDef { Sounds = e.Strings() };
             }
 
             // behaviors
-            foreach (J b in root["behaviors"].Items) {
+            foreach (Json b in root["behaviors"].Items) {
                 var dur = b["duration"].Range(2, 5);
                 p.Behaviors.Add(new BehaviorDef {
                     Name     = b["name"].Str(b["kind"].Str("idle")),
@@ -199,7 +199,7 @@ namespace MakerFriends {
             return p;
         }
 
-        static PoseDef ParsePose(Pack p, J pj) {
+        static PoseDef ParsePose(Pack p, Json pj) {
             PoseDef po = new PoseDef { Fps = pj["fps"].Num(8), Scale = pj["scale"].Num(1) };
             foreach (string f in pj.IsString ? pj.Strings() : (pj.Has("frames") ? pj["frames"].Strings() : pj["sprite"].Strings())) {
                 SpriteDef s;

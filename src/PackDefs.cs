@@ -59,6 +59,6 @@ namespace MakerFriends {
         public string Name, Kind = "idle";
         public double Weight = 1, Speed = 1, DurMin = 2, DurMax = 5;
         public string Pose, Sound, When = "always";
-        public J Raw = J.Null;
+        public Json Raw = Json.Null;
     }
 }

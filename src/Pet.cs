@@ -444,7 +444,7 @@ namespace MakerFriends
                 // The cooldown is zeroed so the first Gather frame may try a jump.
                 gatherWith = friend; gatherJumpCool = 0;
                 beh = new BehaviorDef { Name = "find a friend", Kind = "gather",
-                    When = music ? "music" : "always", Speed = music ? 1.5 : 1.15, Raw = J.Null };
+                    When = music ? "music" : "always", Speed = music ? 1.5 : 1.15, Raw = Json.Null };
                 // Gather ends this early once the pet is close.
                 behT = 0; behDur = music ? 10 : 7; return true;
             }
@@ -455,7 +455,7 @@ namespace MakerFriends
                 // Faces away from the friend.
                 Dir = friend.X < X ? 1 : -1;
                 // a brief, slightly brisk stride away
-                beh = new BehaviorDef { Name = "some space", Kind = "walk", Speed = 1.1, Raw = J.Null };
+                beh = new BehaviorDef { Name = "some space", Kind = "walk", Speed = 1.1, Raw = Json.Null };
                 behT = 0; behDur = Rand(2, 4); return true;
             }
             return false;
@@ -1367,7 +1367,7 @@ namespace MakerFriends
         /// 12 seconds.
         /// </summary>
         private static readonly BehaviorDef DefaultDance =
-            new BehaviorDef { Name = "dance", Kind = "dance", When = "music", DurMin = 6, DurMax = 12, Raw = J.Null };
+            new BehaviorDef { Name = "dance", Kind = "dance", When = "music", DurMin = 6, DurMax = 12, Raw = Json.Null };
         /// <summary>
         /// A pixel-sized font shared by all pets.
         /// </summary>

@@ -33,7 +33,7 @@ namespace MakerFriends
             {
                 // With no file yet, every field keeps its initial value.
                 if (!File.Exists(FilePath)) return s;
-                var j = J.Parse(File.ReadAllText(FilePath));
+                var j = Json.Parse(File.ReadAllText(FilePath));
                 // If reading fails partway, the fields assigned before the failure keep the file's
                 // values and the rest keep their initial values.
                 s.Scale = j["scale"].Num(1); s.Sound = j["sound"].Bool(true); s.Volume = j["volume"].Num(.8);
@@ -56,7 +56,7 @@ namespace MakerFriends
                     {"pets",(Pets??new List<(string,string)>()).Select(p=>new Dictionary<string,object>{{"pack",p.pack},{"character",p.character}}).ToList()}
                 };
                 // The whole file is rewritten on each save, and a failed write is ignored.
-                File.WriteAllText(FilePath, J.Write(obj));
+                File.WriteAllText(FilePath, Json.Write(obj));
             }
             catch { }
         }

@@ -90,7 +90,7 @@ namespace MakerFriends
 
             /// <summary>A character json's voice: { "params": { ... } } or the bare object. Unknown
             /// keys are ignored and missing ones fall back to the defaults above.</summary>
-            public static Params From(J json)
+            public static Params From(Json json)
             {
                 var p = new Params();
                 var src = json.Has("params") ? json["params"] : json;

@@ -14,25 +14,25 @@ using System.Web.Script.Serialization;
 namespace MakerFriends
 {
 	// Minimal JSON reader built on JavaScriptSerializer giving dynamic-style access and invariant-culture conversions.
-	sealed class J
+	sealed class Json
 	{
 		public readonly object V;
-		public J(object v) { V = v; }
+		public Json(object v) { V = v; }
 
-		public static J Parse(string text) { return new J(new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 256 }.DeserializeObject(text)); }
+		public static Json Parse(string text) { return new Json(new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 256 }.DeserializeObject(text)); }
 		public static string Write(object o) { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(o); }
 
 		/// <summary>
 		/// Shared result for any missing key or index, so chains like j["a"][0]["b"] never throw.
 		/// </summary>
-		public static readonly J Null = new J(null);
-		public J this[string k]
+		public static readonly Json Null = new Json(null);
+		public Json this[string k]
 		{
-			get { var d = V as IDictionary<string, object>; object v; return d != null && d.TryGetValue(k, out v) ? new J(v) : Null; }
+			get { var d = V as IDictionary<string, object>; object v; return d != null && d.TryGetValue(k, out v) ? new Json(v) : Null; }
 		}
-		public J this[int i]
+		public Json this[int i]
 		{
-			get { var a = AsList(); return a != null && i >= 0 && i < a.Count ? new J(a[i]) : Null; }
+			get { var a = AsList(); return a != null && i >= 0 && i < a.Count ? new Json(a[i]) : Null; }
 		}
 		IList AsList() { return V as IList; }
 
@@ -44,13 +44,13 @@ namespace MakerFriends
 		public bool Has(string k) { var d = V as IDictionary<string, object>; return d != null && d.ContainsKey(k); }
 		public int Count { get { var a = AsList(); return a == null ? 0 : a.Count; } }
 
-		public IEnumerable<J> Items
+		public IEnumerable<Json> Items
 		{
-			get { var a = AsList(); if (a == null) yield break; foreach (var o in a) yield return new J(o); }
+			get { var a = AsList(); if (a == null) yield break; foreach (var o in a) yield return new Json(o); }
 		}
-		public IEnumerable<KeyValuePair<string, J>> Props
+		public IEnumerable<KeyValuePair<string, Json>> Props
 		{
-			get { var d = V as IDictionary<string, object>; if (d == null) yield break; foreach (var kv in d) yield return new KeyValuePair<string, J>(kv.Key, new J(kv.Value)); }
+			get { var d = V as IDictionary<string, object>; if (d == null) yield break; foreach (var kv in d) yield return new KeyValuePair<string, Json>(kv.Key, new Json(kv.Value)); }
 		}
 
 		public double Num(double def = 0)
