@@ -24,7 +24,7 @@ namespace MakerFriends
     sealed class Pet : IDisposable
     {
         public readonly Pack Pack;
-        public readonly CharacterDef Char;
+        public readonly CharacterDef Character;
         private readonly World world;
         private readonly PetWindow win = new PetWindow();
         /// <summary>
@@ -163,7 +163,7 @@ namespace MakerFriends
         /// </summary>
         public Pet(World world, Pack pack, CharacterDef ch, int seed)
         {
-            this.world = world; Pack = pack; Char = ch;
+            this.world = world; Pack = pack; Character = ch;
             rng = new Random(seed);
             win.MouseDown += OnMouseDown;
             win.MouseUp += OnMouseUp;
@@ -175,9 +175,9 @@ namespace MakerFriends
         /// K is the full sprite scale; Px is only the user and DPI part, used for physics distances
         /// and speeds so they follow the display but not per-character size.
         /// </summary>
-        private double K => Pack.Scale * Char.Scale * world.Settings.Scale * world.DpiScale;
+        private double K => Pack.Scale * Character.Scale * world.Settings.Scale * world.DpiScale;
         private double Px => world.Settings.Scale * world.DpiScale;
-        private double HalfWidth => Char.Sprite.Image.Width * K * 0.5;
+        private double HalfWidth => Character.Sprite.Image.Width * K * 0.5;
         /// <summary>
         /// Excludes pets still waiting to arrive; other pets use this to decide whom to approach,
         /// bump or jump toward.
@@ -199,7 +199,7 @@ namespace MakerFriends
             Dir = rng.Next(2) == 0 ? -1 : 1;
             vx = 0; vy = 60; // little initial fall
             // A parachute descent happens only if the pack has an arrival pose for this character.
-            mode = Pack.PoseFor(Char, Pack.ArrivePose) != null ? Mode.Parachute : Mode.Air;
+            mode = Pack.PoseFor(Character, Pack.ArrivePose) != null ? Mode.Parachute : Mode.Air;
             airStartY = Y; airFromJump = false;
             Show();
             Emit("arrive");
@@ -324,7 +324,7 @@ namespace MakerFriends
             sleeping = false; trickPose = null;
             // The grip sits three quarters of the way up the sprite, so the cursor holds the body
             // near the top and the feet hang below.
-            grabDX = 0; grabDY = -Char.Sprite.Image.Height * K * 0.75;
+            grabDX = 0; grabDY = -Character.Sprite.Image.Height * K * 0.75;
             // Cancels a staged jump so a crouch cannot launch after the drop.
             launch = null;
             trail.Clear();
@@ -405,7 +405,7 @@ namespace MakerFriends
         /// <summary>
         /// A per-character value overrides the pack's.
         /// </summary>
-        public double Loner => Char.Loner ?? Pack.Loner;
+        public double Loner => Character.Loner ?? Pack.Loner;
 
         // ---- social flock behaviour ----
         // The nearest standing friend anywhere in the world; null if there is no one else
@@ -696,7 +696,7 @@ namespace MakerFriends
             if (keys != null && (keysT += dt) >= keysDur) keys = null;
 
             // facing turns smoothly through zero; an "instant" turn flips in one frame
-            double turnRate = string.Equals(string.IsNullOrEmpty(Char.Turn) ? Pack.Turn : Char.Turn, "instant", StringComparison.OrdinalIgnoreCase)
+            double turnRate = string.Equals(string.IsNullOrEmpty(Character.Turn) ? Pack.Turn : Character.Turn, "instant", StringComparison.OrdinalIgnoreCase)
                 || Pack.TurnTime <= 0 ? 2.0 : dt / Pack.TurnTime * 2.0;
             // face travels from -1 to 1 over TurnTime: at TurnTime 0.2 and dt 0.016 it moves 0.16
             // per frame, about 12 frames for a full turn.
@@ -776,7 +776,7 @@ namespace MakerFriends
                 if (!airFromJump) rot = Math.Max(-30, Math.Min(30, vx * 0.012));
                 // open the chute only on a real fall, once it has dropped far enough
                 if (!airFromJump && vy > 0 && Y - airStartY > Pack.ParachuteAfter * Px
-                    && Pack.PoseFor(Char, Pack.ParachutePose) != null)
+                    && Pack.PoseFor(Character, Pack.ParachutePose) != null)
                 {
                     // Opens only on descending falls, not jumps, once they drop more than
                     // ParachuteAfter below their start and a parachute pose exists.
@@ -1043,13 +1043,13 @@ namespace MakerFriends
         private void Walk(double dt, double speedMul)
         {
             var desktop = world.Desktop;
-            double speed = Pack.WalkSpeed * Char.Speed * speedMul * Px;
+            double speed = Pack.WalkSpeed * Character.Speed * speedMul * Px;
             double nx = X + Dir * speed * dt;
             // The inset is at most 20 px.
             double inset = Math.Min(HalfWidth * 0.5, 20);
             // Render takes the absolute sine of walkPhase, so each pi of phase is one step; the
             // speed factor is floored at 0.6.
-            walkPhase += dt * Pack.WalkStepRate * Math.PI * Math.Max(0.6, Char.Speed * speedMul);
+            walkPhase += dt * Pack.WalkStepRate * Math.PI * Math.Max(0.6, Character.Speed * speedMul);
 
             // platform-end handling: a touching platform continues the walk, the floor's
             // end turns the pet around, a window's edge may be stepped off
@@ -1097,14 +1097,14 @@ namespace MakerFriends
         {
             // Priority: parachute, held, air (rising uses jump, otherwise fall), trick, sleep,
             // sit, walking, then idle; a missing pose yields null.
-            if (mode == Mode.Parachute) return Pack.PoseFor(Char, Pack.ParachutePose) ?? Pack.PoseFor(Char, Pack.ArrivePose);
-            if (mode == Mode.Held) return Pack.PoseFor(Char, "held");
-            if (mode == Mode.Air) return Pack.PoseFor(Char, vy < 0 ? "jump" : "fall");
-            if (trickPose != null) return Pack.PoseFor(Char, trickPose);
-            if (sleeping) return Pack.PoseFor(Char, "sleep") ?? Pack.PoseFor(Char, "sit");
-            if (beh != null && beh.Kind == "sit") return Pack.PoseFor(Char, "sit");
-            if (walkPhase > 0) return Pack.PoseFor(Char, "walk");
-            return Pack.PoseFor(Char, "idle");
+            if (mode == Mode.Parachute) return Pack.PoseFor(Character, Pack.ParachutePose) ?? Pack.PoseFor(Character, Pack.ArrivePose);
+            if (mode == Mode.Held) return Pack.PoseFor(Character, "held");
+            if (mode == Mode.Air) return Pack.PoseFor(Character, vy < 0 ? "jump" : "fall");
+            if (trickPose != null) return Pack.PoseFor(Character, trickPose);
+            if (sleeping) return Pack.PoseFor(Character, "sleep") ?? Pack.PoseFor(Character, "sit");
+            if (beh != null && beh.Kind == "sit") return Pack.PoseFor(Character, "sit");
+            if (walkPhase > 0) return Pack.PoseFor(Character, "walk");
+            return Pack.PoseFor(Character, "idle");
         }
 
         private SpriteDef CurrentSprite(PoseDef pose, out double poseScale)
@@ -1113,7 +1113,7 @@ namespace MakerFriends
             // used at pose scale 1.
             var s = pose?.FrameAt(t);
             poseScale = s != null ? pose.Scale : 1;
-            return s ?? Char.Sprite;
+            return s ?? Character.Sprite;
         }
 
         private Bitmap Scaled(SpriteDef s, double k)
@@ -1149,17 +1149,17 @@ namespace MakerFriends
             foreach (var s in Pack.Sprites.Values)
             { maxW = Math.Max(maxW, s.Image.Width * s.Scale * 1.0); maxH = Math.Max(maxH, s.Image.Height * s.Scale * 1.0); }
             // Capped at three times the character's base size before applying K.
-            maxW = Math.Min(maxW, Char.Sprite.Image.Width * 3) * k;
-            maxH = Math.Min(maxH, Char.Sprite.Image.Height * 3) * k;
-            foreach (var pose in Pack.Poses.Values.Concat(Char.Poses.Values))
+            maxW = Math.Min(maxW, Character.Sprite.Image.Width * 3) * k;
+            maxH = Math.Min(maxH, Character.Sprite.Image.Height * 3) * k;
+            foreach (var pose in Pack.Poses.Values.Concat(Character.Poses.Values))
                 if (pose.Overlay != null)
                 { // the overlay's own scaled extent, so worn hats fit
                     // ow is the overlay's drawn width and oi its scale factor; the height allows
                     // the body plus the overlay's part above its foot point.
-                    double ow = Char.Sprite.Image.Width * Char.Sprite.Scale * k * pose.OverlayWidth;
+                    double ow = Character.Sprite.Image.Width * Character.Sprite.Scale * k * pose.OverlayWidth;
                     double oi = ow / pose.Overlay.Image.Width;
                     maxW = Math.Max(maxW, ow);
-                    maxH = Math.Max(maxH, Char.Sprite.Image.Height * Char.Sprite.Scale * k + pose.Overlay.Foot.Y * oi);
+                    maxH = Math.Max(maxH, Character.Sprite.Image.Height * Character.Sprite.Scale * k + pose.Overlay.Foot.Y * oi);
                 }
             // Margins of 1.5 times plus 60 wide and 1.4 times plus 80 tall: a 100 by 120 sprite
             // gives a 210 by 248 canvas anchored at (105, 234).
@@ -1220,7 +1220,7 @@ namespace MakerFriends
                 double breath = Math.Sin(t * (sleeping ? 1.3 : 2.4)) * Pack.Breathe * (sleeping ? 2 : 1);
                 sh *= 1 + breath; sw *= 1 - breath * 0.5;
                 // Sleeping, or sitting without a sit pose, flattens the body.
-                if (sleeping || (beh?.Kind == "sit" && Pack.PoseFor(Char, "sit") == null)) { sh *= 0.9; sw *= 1.06; }
+                if (sleeping || (beh?.Kind == "sit" && Pack.PoseFor(Character, "sit") == null)) { sh *= 0.9; sw *= 1.06; }
             }
             else if (mode == Mode.Held) { sh *= 1.08; sw *= 0.95; }
             else if (mode == Mode.Air && airFromJump)

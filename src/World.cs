@@ -134,7 +134,7 @@ namespace MakerFriends
             for (int depth = 0; depth < 8 && name != null && pet.Pack.Sounds.TryGetValue(name, out sd) && sd.Alias != null; depth++)
                 name = sd.Alias.Count > 0 ? sd.Alias[rng.Next(sd.Alias.Count)] : null;
             if (sd == null || sd.Alias != null) return 0;
-            var samples = sd.Samples ?? (sd.Voice != null ? VoiceSynth.Render(sd.Voice, pet.Char.PitchMul, pet.Char.MouthMul, rng) : null);
+            var samples = sd.Samples ?? (sd.Voice != null ? VoiceSynth.Render(sd.Voice, pet.Character.PitchMul, pet.Character.MouthMul, rng) : null);
             if (samples == null || samples.Length == 0) return 0;
             mixer.Volume = (float)Settings.Volume;
             mixer.Play(samples);
@@ -170,7 +170,7 @@ namespace MakerFriends
             menu.Items.Add(Item("Listen to music", Settings.Listen, () => Settings.Listen = !Settings.Listen));
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(add);
-            if (pet != null) menu.Items.Add(Item("Remove " + pet.Char.Name, false, () => { Remove(pet); SavePets(); }));
+            if (pet != null) menu.Items.Add(Item("Remove " + pet.Character.Name, false, () => { Remove(pet); SavePets(); }));
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(Item("Exit", false, Exit));
             menu.Show(at);
@@ -199,7 +199,7 @@ namespace MakerFriends
 
         void SavePets()
         {
-            Settings.Pets = Pets.Select(p => (p.Pack.Id, p.Char.Id)).ToList();
+            Settings.Pets = Pets.Select(p => (p.Pack.Id, p.Character.Id)).ToList();
             Settings.Save();
         }
 

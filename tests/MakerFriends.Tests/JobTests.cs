@@ -237,7 +237,7 @@ namespace MakerFriends.Tests
             using (var r = new Running(true))
             {
                 Assert.False(r.Get(w => w.Settings.Sound));
-                Assert.Equal(new[] { "bo" }, r.Get(w => w.Pets.Select(p => p.Char.Id).ToArray()));
+                Assert.Equal(new[] { "bo" }, r.Get(w => w.Pets.Select(p => p.Character.Id).ToArray()));
             }
         }
 

@@ -118,7 +118,7 @@ namespace MakerFriends.Tests
             File.Delete(Running.SettingsFile);
             using (var r = new Running(true, TestPack("\"characters\": [ { \"id\": \"bo\", \"weight\": 0 }, { \"id\": \"pip\" } ], \"spawn\": { \"count\": 5 }")))
             {
-                var ids = r.Get(w => w.Pets.Where(p => p.Pack.Id == "test").Select(p => p.Char.Id).ToArray());
+                var ids = r.Get(w => w.Pets.Where(p => p.Pack.Id == "test").Select(p => p.Character.Id).ToArray());
                 Assert.Equal(new[] { "pip", "pip", "pip", "pip", "pip" }, ids);
             }
         }
