@@ -980,10 +980,9 @@ namespace MakerFriends
                 // v = sqrt(2 g h) with h of 22 Px, so the hop rises about 22 Px.
                 vy = -Math.Sqrt(2 * Pack.Gravity * Px * 22 * Px);
                 vx = 0;
-                var b = beh; double t0 = behT, dur = behDur;
                 StartAir(true);
                 // Saves the dance so Land can resume it with the same clock and duration.
-                pendingDance = (b, t0, dur);
+                pendingDance = (beh, behT, behDur);
             }
             if (idx % 8 == 0)
                 notes.Add((t, Rand(-0.1, 0.35), new[] { "♪", "♫", "♬" }[rng.Next(3)]));
@@ -1147,7 +1146,7 @@ namespace MakerFriends
             // size for the largest sprite, capped at three times the character's own size
             double maxW = 0, maxH = 0;
             foreach (var s in Pack.Sprites.Values)
-            { maxW = Math.Max(maxW, s.Image.Width * s.Scale * 1.0); maxH = Math.Max(maxH, s.Image.Height * s.Scale * 1.0); }
+            { maxW = Math.Max(maxW, s.Image.Width * s.Scale); maxH = Math.Max(maxH, s.Image.Height * s.Scale); }
             // Capped at three times the character's base size before applying K.
             maxW = Math.Min(maxW, Character.Sprite.Image.Width * 3) * k;
             maxH = Math.Min(maxH, Character.Sprite.Image.Height * 3) * k;
@@ -1196,7 +1195,6 @@ namespace MakerFriends
             // narrower, capped at 12%.
             if (mode == Mode.Stand)
             {
-                double wy = 0;
                 if (walkPhase > 0)
                 {
                     // step is 0 at foot contact and 1 mid-stride.
@@ -1207,8 +1205,7 @@ namespace MakerFriends
                     double squx = Math.Pow(1 - step, 6) * 0.07;
                     sw += squx; sh -= squx;
                     // Walking rocks rotation by up to half of Tilt in degrees.
-                    wy = Math.Cos(walkPhase) * Pack.Tilt * 0.5;
-                    rotDeg += wy;
+                    rotDeg += Math.Cos(walkPhase) * Pack.Tilt * 0.5;
                 }
                 else if (!sleeping && Pack.IdleSway > 0)
                 {
@@ -1250,10 +1247,10 @@ namespace MakerFriends
                 if (mode == Mode.Stand)
                 {
                     // The shadow narrows as the pet lifts: a lift of -40 halves its width.
-                    float sw2 = (float)(img.Width * 0.55 * (1 + lift / 80));
-                    float sh2 = (float)Math.Max(3, 7 * Px);
+                    float shadowW = (float)(img.Width * 0.55 * (1 + lift / 80));
+                    float shadowH = (float)Math.Max(3, 7 * Px);
                     using (var sb = new SolidBrush(Color.FromArgb(40, 0, 0, 0)))
-                        g.FillEllipse(sb, (float)anchorX - sw2 / 2, (float)anchorY - sh2 / 2, sw2, sh2);
+                        g.FillEllipse(sb, (float)anchorX - shadowW / 2, (float)anchorY - shadowH / 2, shadowW, shadowH);
                 }
 
                 var save = g.Save();
@@ -1283,11 +1280,10 @@ namespace MakerFriends
                 var bodyOverlay = pose?.Overlay;
                 if (bodyOverlay != null)
                 {
-                    var prop = bodyOverlay;
                     // The overlay width is a fraction of the body image width.
                     double pw = img.Width * pose.OverlayWidth;
-                    double pk = pw / prop.Image.Width;
-                    var pimg = Scaled(prop, pk);
+                    double pk = pw / bodyOverlay.Image.Width;
+                    var pimg = Scaled(bodyOverlay, pk);
                     // The attach point is the body's horizontal centre, 8% down from the image
                     // top, mapped through the body's scale and mirror.
                     double ox = (img.Width / 2.0 - drawX) * sw * f * facingRight;
@@ -1295,7 +1291,7 @@ namespace MakerFriends
                     g.TranslateTransform((float)ox, (float)oy);
                     // A wobble of 3 degrees either way.
                     g.RotateTransform((float)(Math.Sin(t * 2.1 + 0.6) * 3));
-                    g.DrawImage(pimg, (float)(-prop.Foot.X * pk), (float)(-prop.Foot.Y * pk), pimg.Width, pimg.Height);
+                    g.DrawImage(pimg, (float)(-bodyOverlay.Foot.X * pk), (float)(-bodyOverlay.Foot.Y * pk), pimg.Width, pimg.Height);
                 }
                 // Undoes every transform before the notes are drawn.
                 g.Restore(save);
@@ -1306,8 +1302,8 @@ namespace MakerFriends
                 {
                     // age runs from 0 to 1 over 1.4 s.
                     double age = (t - n.birth) / 1.4;
-                    float nx2 = (float)(anchorX + facing * (n.x * img.Width + 10 * Math.Sin(age * 6)));
-                    float ny = (float)(anchorY + lift - img.Height * sh - 4 - age * 40);
+                    float noteX = (float)(anchorX + facing * (n.x * img.Width + 10 * Math.Sin(age * 6)));
+                    float noteY = (float)(anchorY + lift - img.Height * sh - 4 - age * 40);
                     // Fades in over the first sixth and out over the last quarter: age 0.9 gives
                     // alpha 102.
                     int a = (int)(255 * Math.Min(1, 4 * (1 - age)) * Math.Min(1, age * 6));
@@ -1317,7 +1313,7 @@ namespace MakerFriends
                         // sqrt(Px), never below 0.7.
                         path.AddString(n.g, NoteFont.FontFamily, (int)NoteFont.Style,
                             (float)(NoteFont.Size * (0.8 + age * 0.4) * Math.Max(0.7, Math.Sqrt(Px))),
-                            new PointF(nx2, ny), StringFormat.GenericDefault);
+                            new PointF(noteX, noteY), StringFormat.GenericDefault);
                         using (var pen = new Pen(Color.FromArgb(a, 255, 255, 255), 3f) { LineJoin = LineJoin.Round })
                         using (var fill = new SolidBrush(Color.FromArgb(a, 60, 40, 90)))
                         {
