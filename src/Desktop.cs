@@ -12,7 +12,7 @@ using System.Windows.Forms;
 
 namespace MakerFriends
 {
-	// What the mouse can push around and what monkeys can stand on.
+	// What the mouse can push around and what pets can stand on.
 	sealed class Desktop
 	{
 		internal List<Platform> Platforms = new List<Platform>();
@@ -22,7 +22,7 @@ namespace MakerFriends
 		internal bool[] Fullscreen = new bool[0];
 		readonly uint myPid = (uint)Process.GetCurrentProcess().Id;
 
-		// windows that are part of the shell, not something a monkey should climb
+		// windows that are part of the shell, not something a pet should climb
 		static readonly HashSet<string> SkipClasses = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 		{
 			"Progman", "WorkerW", "Shell_TrayWnd", "Shell_SecondaryTrayWnd", "NotifyIconOverflowWindow",
@@ -52,7 +52,7 @@ namespace MakerFriends
 				uint pid; Native.GetWindowThreadProcessId(h, out pid);
 				if (pid == myPid) return true;
 				long ex = Native.GetWindowLong(h, -20);
-				if ((ex & 0x80) != 0 || (ex & 0x20) != 0) return true;   // tool windows and click-through overlays
+				if ((ex & Native.TOOLWINDOW) != 0 || (ex & 0x20) != 0) return true;   // tool windows and click-through overlays
 				// Attribute 14 is DWMWA_CLOAKED; attribute 9 below gives the extended frame
 				// bounds, falling back to GetWindowRect.
 				int cloaked; if (Native.DwmGetWindowAttribute(h, 14, out cloaked, 4) == 0 && cloaked != 0) return true;
@@ -84,7 +84,7 @@ namespace MakerFriends
 				if (w.r.Top <= WorkAreas[mon].Top + 2 || Native.IsZoomed(w.h)) continue;
 				// visible span of this window's top edge = its span minus everything above it
 				var segs = new List<(double a, double b)>();
-				segs.Add(((double)Math.Max(w.r.Left, WorkAreas[mon].Left), (double)Math.Min(w.r.Right, WorkAreas[mon].Right)));
+				segs.Add((Math.Max(w.r.Left, WorkAreas[mon].Left), Math.Min(w.r.Right, WorkAreas[mon].Right)));
 				double ty = w.r.Top;
 				for (int j = 0; j < i && segs.Count > 0; j++)
 				{
