@@ -230,7 +230,7 @@ namespace MakerFriends {
             if (b.Length < 44 || Encoding.ASCII.GetString(b, 0, 4) != "RIFF" || Encoding.ASCII.GetString(b, 8, 4) != "WAVE")
                 throw new InvalidDataException("Only .wav files are supported");
 
-            int p = 12, chans = 1, rate = 44100, bits = 16, fmt = 1;
+            int p = 12, chans = 1, rate = VoiceSynth.SampleRate, bits = 16, fmt = 1;
             int dataAt = -1, dataLen = 0;
             while (p + 8 <= b.Length) {
                 string id = Encoding.ASCII.GetString(b, p, 4);
@@ -268,13 +268,13 @@ namespace MakerFriends {
                 }
                 mono[i] = (float)(s / chans);
             }
-            if (rate == 44100) return mono;
-            long outLen = (long)frames * 44100 / rate;
+            if (rate == VoiceSynth.SampleRate) return mono;
+            long outLen = (long)frames * VoiceSynth.SampleRate / rate;
             if (outLen > int.MaxValue) throw new InvalidDataException("WAV is too long at its sample rate");
-            int out2 = (int)outLen;
-            float[] r = new float[out2];
-            for (int i = 0; i < out2; i++) {
-                double x = i * (double)rate / 44100.0; int n = (int)x; double f = x - n;
+            int outFrames = (int)outLen;
+            float[] r = new float[outFrames];
+            for (int i = 0; i < outFrames; i++) {
+                double x = i * (double)rate / VoiceSynth.SampleRate; int n = (int)x; double f = x - n;
                 float a = mono[Math.Min(frames - 1, n)], c = mono[Math.Min(frames - 1, n + 1)];
                 r[i] = (float)(a + (c - a) * f);
             }
