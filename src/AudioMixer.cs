@@ -13,7 +13,7 @@ using System.Threading;
 namespace MakerFriends
 {
 	// One mixer thread. Voices (one-shot clips) are summed into 16-bit PCM and written to the
-	// waveOut kernel buffer - that buffer keeps playing across game frames and device hiccups,
+	// waveOut kernel buffer - that buffer keeps playing across animation frames and device hiccups,
 	// instead of one synchronous PlaySync per sound which both stalls the speaker thread and
 	// cuts off the sound that was playing.
 	sealed class AudioMixer : IDisposable

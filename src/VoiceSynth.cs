@@ -35,7 +35,7 @@ namespace MakerFriends
         };
 
         /// <summary>Vowel targets, formants F1-F3 in Hz.</summary>
-        static readonly double[][] Vow =
+        static readonly double[][] Vowels =
         {
             new[] {270.0, 2290.0, 3010.0}, new[] {390.0, 1990.0, 2550.0}, new[] {530.0, 1840.0, 2480.0},
             new[] {730.0, 1090.0, 2440.0}, new[] {570.0,  840.0, 2410.0}, new[] {300.0,  870.0, 2240.0},
@@ -311,7 +311,7 @@ namespace MakerFriends
             // The row index is capped at 5 so that i+1 stays inside the 7-row table; v = 2.5 gives
             // F1 = 530 + 200*0.5 = 630 Hz.
             int i = Math.Min(5, (int)Math.Floor(v)); double fr = v - i;
-            return Vow[i][j] + (Vow[i + 1][j] - Vow[i][j]) * fr;
+            return Vowels[i][j] + (Vowels[i + 1][j] - Vowels[i][j]) * fr;
         }
 
         static double PolyBlep(double t, double dt)
